@@ -1,0 +1,10 @@
+namespace CredentialProviderInstaller
+{
+    internal static class Program
+    {
+        private static void Main()
+        {
+            installerhelper.KillCredentialProviderProcesses();
+        }
+    }
+}
