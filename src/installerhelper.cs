@@ -119,9 +119,8 @@ namespace CredentialProviderInstaller
                         // Subkeys after the first 1000 are left in place.
                         if (++count > 1000) break;
                         // Deletes any subkey whose name contains either the short or the full user
-                        // name, ignoring case.
-                        if (sub.IndexOf(userShort, StringComparison.OrdinalIgnoreCase) >= 0
-                            || sub.IndexOf(userName, StringComparison.OrdinalIgnoreCase) >= 0)
+                        // name as a whole word (no letter or digit beside it), ignoring case.
+                        if (ContainsWord(sub, userShort) || ContainsWord(sub, userName))
                         {
                             try
                             {
@@ -141,6 +140,13 @@ namespace CredentialProviderInstaller
                 if (baseKey != null) baseKey.Close();
             }
             return deleted;
+        }
+
+        private static bool ContainsWord(string text, string word)
+        {
+            return System.Text.RegularExpressions.Regex.IsMatch(text,
+                @"(?<![\p{L}\p{N}])" + System.Text.RegularExpressions.Regex.Escape(word) + @"(?![\p{L}\p{N}])",
+                System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
         }
 
         public static void KillProcessByExeName(string exeFileName)
@@ -175,6 +181,10 @@ namespace CredentialProviderInstaller
                     }
                     catch
                     {
+                    }
+                    finally
+                    {
+                        p.Dispose();
                     }
                 }
             }

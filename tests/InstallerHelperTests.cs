@@ -68,12 +68,14 @@ namespace CredentialProviderInstaller.Tests
         {
             string mine = "Token_" + Environment.UserName.ToUpperInvariant();
             string other = "token_someone-else";
-            CreateCardTokenKeys(mine, other);
+            string longerName = "token_" + Environment.UserName + "x";
+            CreateCardTokenKeys(mine, other, longerName);
             try
             {
                 Assert.Equal(1, installerhelper.DeleteCardTokenKeysForCurrentUser());
                 Assert.False(CardTokenKeyExists(mine));
                 Assert.True(CardTokenKeyExists(other));
+                Assert.True(CardTokenKeyExists(longerName));
 
                 Registry.LocalMachine.DeleteSubKeyTree(CardToken, false);
                 Assert.Equal(0, installerhelper.DeleteCardTokenKeysForCurrentUser());
