@@ -52,8 +52,7 @@ namespace CredentialProviderInstaller
 
         private static void WaitForProcessesToEnd(string[] names, int timeoutMs)
         {
-            var start = DateTime.UtcNow;
-            var deadline = start.AddMilliseconds(timeoutMs);
+            var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
             // Gives the queued kill work items time to run before the first check.
             System.Threading.Thread.Sleep(500);
 
